@@ -425,7 +425,7 @@ internal static class Program
                     // Cancelling Shutdown or stopping the listener throws here and ends the accept
                     // loop. Each client is handled on its own task so one slow request does not
                     // block accepts.
-                    try { client = await _fullscreenBridge.AcceptTcpClientAsync(Shutdown.Token); }
+                    try { client = await _fullscreenBridge.AcceptTcpClientAsync().WaitAsync(Shutdown.Token); }
                     catch { break; }
                     _ = Task.Run(() => HandleFullscreenBridgeClient(client));
                 }
@@ -658,7 +658,7 @@ internal static class Program
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vKey);
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool SetWindowText(IntPtr hWnd, string lpString);
     [DllImport("user32.dll", SetLastError = true)] private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
-    [DllImport("user32.dll", SetLastError = true)] private static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+    [DllImport("user32.dll", SetLastError = true)] private static extern IntPtr SendMessage(IntPtr hWnd, uint msg, nint wParam, IntPtr lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
     [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW", SetLastError = true)] private static extern IntPtr GetWindowLongPtr64(IntPtr hWnd, int index);
