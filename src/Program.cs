@@ -596,8 +596,12 @@ internal static class Program
 
     private static void PollNativeFullscreenEscape()
     {
-        // Only records whether Escape is currently down, using the high bit of GetAsyncKeyState.
+        // Escape going down (high bit of GetAsyncKeyState) while native fullscreen is on leaves it
+        // as /exit does. Holding the key acts once.
+        bool wasDown = _escapeWasDown;
         _escapeWasDown = (GetAsyncKeyState(VK_ESCAPE) & 0x8000) != 0;
+        if (_escapeWasDown && !wasDown)
+            lock (FullscreenStateLock) { if (_nativeFullscreen) ExitNativeFullscreen(_fullscreenHandle); }
     }
 
     private static void EnsureNativeWindowBrand(Process process)
