@@ -133,10 +133,10 @@ internal static class Program
             progressForm.Refresh();
 
             int lastLoggedProgress = -10;
-            // The callback can run off the UI thread. SetProgress marshals itself through
-            // BeginInvoke, and DoEvents keeps the form painting while this method blocks the STA
-            // thread.
-            await updateManager.DownloadUpdatesAsync(update, progress =>
+            // The form belongs to this thread, a pool thread since the first await, and no message
+            // loop pumps it. The callback can run off it: SetProgress marshals itself through
+            // BeginInvoke, and the loop below pumps the form's messages until the download ends.
+            var download = updateManager.DownloadUpdatesAsync(update, progress =>
             {
                 progressForm.SetProgress(progress);
                 Application.DoEvents();
@@ -150,6 +150,8 @@ internal static class Program
                     WriteUpdateStatus("downloading", $"Baixando atualização... {progress}%", CurrentVersion, versionText, progress);
                 }
             }, cancellationToken);
+            while (!download.IsCompleted) { Application.DoEvents(); Thread.Sleep(15); }
+            await download;
 
             progressForm.SetApplying();
             Application.DoEvents();
