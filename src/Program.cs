@@ -518,8 +518,8 @@ internal static class Program
         style &= ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
         style |= WS_POPUP;
         SetWindowLongPtr(handle, GWL_STYLE, new IntPtr(style));
-        int dark = 1;
-        try { DwmSetWindowAttribute(handle, 3, ref dark, 4); } catch { }
+        int disableTransitions = 1;
+        try { DwmSetWindowAttribute(handle, 3, ref disableTransitions, 4); } catch { }
         Rectangle monitor = Screen.FromHandle(handle).Bounds;
         // The position is set, moved and set again so the size sticks even if the player reacts to
         // the first change by resizing itself.
