@@ -582,16 +582,16 @@ internal static class Program
             style &= ~WS_POPUP;
             style |= (WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
             SetWindowLongPtr(target, GWL_STYLE, new IntPtr(style));
-            Rectangle monitor = Screen.FromHandle(target).WorkingArea;
+            Rectangle workingArea = Screen.FromHandle(target).WorkingArea;
             // Não usa WindowState = normal: isso restaura o tamanho salvo antigo (800x600).
-            SetWindowPos(target, HWND_NOTOPMOST, monitor.Left, monitor.Top, monitor.Width, monitor.Height, SWP_FRAMECHANGED);
-            MoveWindow(target, monitor.Left, monitor.Top, monitor.Width, monitor.Height, true);
-            SetWindowPos(target, HWND_NOTOPMOST, monitor.Left, monitor.Top, monitor.Width, monitor.Height, SWP_FRAMECHANGED);
+            SetWindowPos(target, HWND_NOTOPMOST, workingArea.Left, workingArea.Top, workingArea.Width, workingArea.Height, SWP_FRAMECHANGED);
+            MoveWindow(target, workingArea.Left, workingArea.Top, workingArea.Width, workingArea.Height, true);
+            SetWindowPos(target, HWND_NOTOPMOST, workingArea.Left, workingArea.Top, workingArea.Width, workingArea.Height, SWP_FRAMECHANGED);
             // Re-applies the product name, because title updates are skipped while in fullscreen.
             SetWindowText(target, ProductName);
             _fullscreenHandle = IntPtr.Zero;
             _hasSavedPlacement = false;
-            Log($"Fullscreen encerrado; janela normal fixada na area util {monitor.Left},{monitor.Top},{monitor.Width}x{monitor.Height} sem transicao de WindowState.");
+            Log($"Fullscreen encerrado; janela normal fixada na area util {workingArea.Left},{workingArea.Top},{workingArea.Width}x{workingArea.Height} sem transicao de WindowState.");
         }
         catch (Exception ex) { Log("Falha ao restaurar fullscreen nativo: " + ex.Message); }
     }
