@@ -640,7 +640,7 @@ internal static class Program
     private const uint WM_KEYDOWN = 0x0100, WM_KEYUP = 0x0101;
     private const int VK_ESCAPE = 0x1B;
     private const int GWL_STYLE = -16;
-    private const long WS_CAPTION = 0x00C00000L, WS_THICKFRAME = 0x00040000L, WS_MINIMIZEBOX = 0x00020000L, WS_MAXIMIZEBOX = 0x00010000L, WS_SYSMENU = 0x00080000L, WS_POPUP = unchecked((long)0x80000000);
+    private const long WS_CAPTION = 0x00C00000L, WS_THICKFRAME = 0x00040000L, WS_MINIMIZEBOX = 0x00020000L, WS_MAXIMIZEBOX = 0x00010000L, WS_SYSMENU = 0x00080000L, WS_POPUP = 0x80000000L;
     private const uint SWP_FRAMECHANGED = 0x0020, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010;
     private static readonly IntPtr HWND_TOPMOST = new(-1), HWND_NOTOPMOST = new(-2);
     private const string FullscreenMarker = "__WR_VISION_FULLSCREEN__";
