@@ -19,5 +19,5 @@ mcs -out:"$current/player/WR Vision Player.exe" -r:System.Windows.Forms.dll "$he
 cp "$here/stubs/Update.exe" "$root/Update.exe"
 echo '<package><metadata><id>MelteRa.Player</id><version>3.0.9</version><channel>win</channel><mainExe>MelteRa.Player.Launcher.exe</mainExe></metadata></package>' > "$current/sq.version"
 [ "${LAYOUT_ONLY:-}" = 1 ] && exit 0
-[ -n "${DISPLAY:-}" ] || exec xvfb-run -a "$current/mono" "$current/MelteRa.Player.Launcher.exe" "$@"
+[ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" "$current/mono" "$current/MelteRa.Player.Launcher.exe" "$@"
 exec "$current/mono" "$current/MelteRa.Player.Launcher.exe" "$@"
